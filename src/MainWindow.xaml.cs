@@ -209,7 +209,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         ResolveMessage = "Zugang wird geprueft …";
         TenantBrand = ""; CanStart = false;
         var res = await TenantResolver.ResolveAsync(CodeBox.Text);
-        if (res.Outcome == Resolution.Resolved && res.Tenant != null)
+        if (res.Outcome == ResolveOutcome.Ready && res.Tenant != null)
         {
             var t = res.Tenant;
             _opts.Tenant = t.Brand;

@@ -46,7 +46,7 @@ namespace AlleLor.Installer
     /// </summary>
     public static class TenantResolver
     {
-        public const string ListUrl = "https://vendor.example/installer/tenants_public.json";
+        public static readonly string ListUrl = (System.Environment.GetEnvironmentVariable("INSTALLER_VENDOR_URL") ?? "https://vendor.example") + "/installer/tenants_public.json";
 
         private static readonly HttpClient Http = new() { Timeout = System.TimeSpan.FromSeconds(12) };
 

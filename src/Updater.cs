@@ -8,7 +8,7 @@ namespace AlleLor.Installer
     /// </summary>
     public static class Updater
     {
-        public const string FeedUrl = "https://vendor.example/installer/latest.json";
+        public static readonly string FeedUrl = (System.Environment.GetEnvironmentVariable("INSTALLER_VENDOR_URL") ?? "https://vendor.example") + "/installer/latest.json";
 
         /// <summary>
         /// Liefert null, wenn die Pruefung fehlschlaegt — der Installer darf

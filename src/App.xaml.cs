@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace AlleLor.Installer;
+
+public partial class App : Application
+{
+}
