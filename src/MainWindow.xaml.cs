@@ -70,14 +70,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
 
     // ---------------- Willkommen ----------------
-    public string VersionLabel
-    {
-        get
-        {
-            var tag = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3);
-            return "v" + (tag ?? "1.1.0");
-        }
-    }
+    public string VersionLabel => "v" + (Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.1.0");
     private string _welcomeHead = "";
     public string WelcomeHead { get => _welcomeHead; private set { _welcomeHead = value; OnChanged(nameof(WelcomeHead)); } }
     /// <summary>
@@ -96,8 +89,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         // Before a code is resolved Tenant is empty and the generic heading is used. BuildWelcome
         // runs again after resolving.
-        var who = string.IsNullOrWhiteSpace(_opts.Tenant) ? "Ihr Cockpit einrichten" : $"Ihr Cockpit fuer {_opts.Tenant} einrichten";
-        WelcomeHead = who;
+        WelcomeHead = string.IsNullOrWhiteSpace(_opts.Tenant) ? "Ihr Cockpit einrichten" : $"Ihr Cockpit fuer {_opts.Tenant} einrichten";
         WelcomeSub = "Diese Einrichtung verbindet Ihre Claude-Desktop-Installation sicher mit Ihrem eigenen Datenraum, sperrt das Cockpit auf Ihren Mandanten und meldet den Stand an HORIZONT zurueck. Sie laeuft auf Ihrer Maschine, ist wiederholbar und legt vor jeder Aenderung ein Backup an.";
         WelcomePoints.Clear();
         WelcomePoints.Add("Prueft live, ob Ihr Datenraum antwortet (der Hahn ist online).");
