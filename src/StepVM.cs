@@ -28,8 +28,8 @@ public class StepVM : INotifyPropertyChanged
     public string Glyph => _status switch { StepStatus.Ok => "✓", StepStatus.Warn => "!",
                                             StepStatus.Block => "✕",
                                             StepStatus.Running => "…", _ => "•" };
-    private static System.Windows.Media.SolidColorBrush Hex(string h)
-        => new((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(h));
+    private static SolidColorBrush Hex(string h)
+        => new((Color)ColorConverter.ConvertFromString(h));
     public event PropertyChangedEventHandler? PropertyChanged;
     private void Raise(string n) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
 }
